@@ -152,8 +152,38 @@ namespace JaldeMex.CodeCompilers
                     line = line.Substring(0, line.IndexOf("//"));
                 }
 
+                char literalQuote = '\0';
+                bool isVerbatim = false;
+                bool isEscaped = false;
+                char previousItem = '\0';
                 foreach (char item in line)
                 {
+                    if (literalQuote != '\0')
+                    {
+                        if (isEscaped)
+                        {
+                            isEscaped = false;
+                        }
+                        else if (item == '\\' && !isVerbatim)
+                        {
+                            isEscaped = true;
+                        }
+                        else if (item == literalQuote)
+                        {
+                            literalQuote = '\0';
+                        }
+
+                        continue;
+                    }
+
+                    if (item == '"' || item == '\'')
+                    {
+                        literalQuote = item;
+                        isVerbatim = previousItem == '@';
+                    }
+
+                    previousItem = item;
+
                     if (item == '{')
                     {
                         nestLevel++;

@@ -63,6 +63,7 @@ namespace JaldeMex.CodeCompilers.Tests
             Assert.NotEmpty(escapeErrors);
             Assert.All(escapeErrors, error => Assert.Equal("User is not allowed to escape the method", error));
             Assert.False(Snippet("if (true) { } // }", "\"\"").HasErrors);
+            Assert.False(Snippet("char close = '}'; string open = \"{\\\"\";", "close + open").HasErrors);
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace JaldeMex.CodeCompilers
 
         public List<string> GetErrors()
         {
-            List<string> list = _PreCompileErrors.ConvertAll(delegate(string s) { return s; });
+            List<string> list = new List<string>(_PreCompileErrors);
             for (int index = 0; index < _CompiledCode.Errors.Count; index++)
             {
                 list.Add("Line " + _CompiledCode.Errors[index].Line + ": " + _CompiledCode.Errors[index].ErrorText);
